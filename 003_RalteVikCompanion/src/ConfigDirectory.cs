@@ -1,0 +1,18 @@
+namespace RalteVik.Companion;
+
+/// <summary>
+/// Where user-editable companion files live: XDG_CONFIG_HOME/raltevik, or
+/// ~/.config/raltevik when the variable is unset or empty.
+/// </summary>
+public static class ConfigDirectory
+{
+    public static string Default()
+    {
+        var home = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        // Whitespace counts as unset, and then ~/.config is used.
+        var @base = string.IsNullOrWhiteSpace(home)
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config")
+            : home;
+        return Path.Combine(@base, "raltevik");
+    }
+}
