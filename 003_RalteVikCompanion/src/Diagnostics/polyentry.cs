@@ -365,6 +365,8 @@ namespace RalteVik.Companion.Net
         DiscoveryProbe = 9,
         DiscoveryResponse = 10,
         Beacon = 11,
+        Feedback = 12,
+        FreezeFeedback = 13,
     }
 }
 namespace RalteVik.Companion.Net
@@ -399,6 +401,10 @@ namespace RalteVik.Companion.Pairing
     {
         PairingToken Load();
         void Save(PairingToken token);
+        /// <summary>
+        /// The stored token, or a new one that is saved before it is returned.
+        /// </summary>
+        PairingToken GetOrCreate();
     }
 }
 namespace RalteVik.Companion.Updates
