@@ -68,20 +68,22 @@ var usingVirtualPad = !fake && (OperatingSystem.IsWindows() || OperatingSystem.I
 IMouseOutput mouse = new FakeMouse();
 IKeyboardOutput keyboard = new FakeKeyboard();
 
-if (!fake && OperatingSystem.IsWindows())
-{
-    mouse = new Win32Mouse();
-    keyboard = new Win32Keyboard();
-}
-else if (!fake && OperatingSystem.IsLinux())
-{
-    mouse = new UinputMouse();
-    keyboard = new UinputKeyboard();
-}
-
 CompanionHost host;
 try
 {
+    // Inside the try: the uinput devices are made here, and a missing or unwritable
+    // /dev/uinput must end the program with its message like any other construction failure.
+    if (!fake && OperatingSystem.IsWindows())
+    {
+        mouse = new Win32Mouse();
+        keyboard = new Win32Keyboard();
+    }
+    else if (!fake && OperatingSystem.IsLinux())
+    {
+        mouse = new UinputMouse();
+        keyboard = new UinputKeyboard();
+    }
+
     host = new CompanionHost(
         padFactory, 
         port, 
