@@ -469,5 +469,6 @@ namespace RalteVik.Companion.Updates
         PendingApply = 3,
         Applied = 4,
         Failed = 5,
+        ReadyToRestart = 6,
     }
 }
