@@ -10,4 +10,5 @@ public enum FirewallRuleStatus
 	Disabled,
 	ProfileMismatch,
 	Unknown,
+	AllProtocolsAllowed,
 }
