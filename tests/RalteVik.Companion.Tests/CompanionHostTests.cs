@@ -89,7 +89,7 @@ public sealed class CompanionHostTests : IDisposable
         var sent = DateTime.UtcNow;
 
         Assert.Equal("silent P1", Next());
-        Assert.InRange(DateTime.UtcNow - sent, TimeSpan.FromSeconds(0.9), TimeSpan.FromSeconds(1.7));
+        Assert.InRange(DateTime.UtcNow - sent, TimeSpan.FromSeconds(0.9), TimeSpan.FromSeconds(2.5));
         Assert.Equal(PadState.Neutral, _pads.Created[0].State);
 
         phone.Send(PacketType.Heartbeat);

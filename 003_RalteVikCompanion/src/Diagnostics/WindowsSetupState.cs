@@ -41,9 +41,10 @@ public static class WindowsSetupState
         // The firewall probe only runs once the driver and runtime are both present.
         var firewallStatus = firewall.Check().Rule;
 
-        // Any status other than Present, unknown included, counts as needing elevation and is
-        // named in the reason.
-        return firewallStatus is not FirewallRuleStatus.Present ? $"firewall rule {firewallStatus}" : null;
+        // Any status other than Present (or a firewall that lets everything in), unknown included,
+        // counts as needing elevation and is named in the reason.
+        return firewallStatus is not (FirewallRuleStatus.Present or FirewallRuleStatus.AllProtocolsAllowed)
+            ? $"firewall rule {firewallStatus}" : null;
     }
 
     public static bool ViGEmBusInstalled()
