@@ -3,7 +3,7 @@
  * each as an immutable record nested in one static class. Every record except PlayerRow carries a
  * fixed, read-only Type string that the frontend uses to tell messages apart. PlayerRow appears
  * only as a list element inside Init and Players, never on its own. Trailing parameters such as
- * HostEndpoint and Fix default to null, so callers may leave them out.
+ * HostEndpoint and FixFeature default to null, so callers may leave them out.
  */
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
@@ -69,7 +69,7 @@ public static class BridgeMessages
     }
 
     /// <summary>Pushed after the listener self-check runs.</summary>
-    public sealed record ListenerStatus(string Diagnosis, bool CanFix, string? Fix = null)
+    public sealed record ListenerStatus(string? Diagnosis, bool Fixable, string? FixFeature = null)
     {
         public string Type => "listenerStatus";
     }

@@ -225,7 +225,7 @@ public sealed class CompanionUiController
             // The continuation runs only if the probe completed, so a probe that throws leaves the
             // previous firewall status in place.
             _firewall = task.Result;
-            if (_firewall.Rule is not (FirewallRuleStatus.Allowed or FirewallRuleStatus.AllProtocolsAllowed))
+            if (_firewall.Rule is not (FirewallRuleStatus.Present or FirewallRuleStatus.AllProtocolsAllowed))
                 CompanionLog.Info($"Firewall rule \"RalteVik Companion (UDP 7777)\" is {_firewall.Rule}" +
                                   " — pairing may be blocked.");
             PostListenerStatusIfChanged();
@@ -273,8 +273,8 @@ public sealed class CompanionUiController
         // A firewall status may offer a fix only if a repair service exists. The adjusted copy
         // goes to the bridge, but the unadjusted status is stored so the next comparison stays
         // like-for-like.
-        _bridge!.Post(status is { Fix: "firewall" } fw
-            ? fw with { CanFix = fw.CanFix && _firewallRepair is not null }
+        _bridge!.Post(status is { FixFeature: "firewall" } fw
+            ? fw with { Fixable = fw.Fixable && _firewallRepair is not null }
             : status);
     }
 
@@ -332,8 +332,8 @@ public sealed class CompanionUiController
             var outcome = await _driverRepair.TryInstallAsync();
             CompanionLog.Info($"Driver install from the UI: {outcome}.");
             // Re-checks on the background thread after the installer runs. Without a probe, only
-            // an Installed outcome counts as installed, so NeedsReboot gives false.
-            var installed = _driverProbe?.IsInstalled() ?? outcome == DriverRepairOutcome.Installed;
+            // a Succeeded outcome counts as installed, so RebootRequired gives false.
+            var installed = _driverProbe?.IsInstalled() ?? outcome == DriverRepairOutcome.Succeeded;
             return (outcome, installed);
         }).ContinueWith(task => OnUiThread(() =>
         {
@@ -342,7 +342,7 @@ public sealed class CompanionUiController
                 ? task.Result
                 : (DriverRepairOutcome.InstallerFailed, false);
             // A pending reboot stays set for the rest of the session. Only a restart clears it.
-            if (outcome == DriverRepairOutcome.NeedsReboot) _driverRebootPending = true;
+            if (outcome == DriverRepairOutcome.RebootRequired) _driverRebootPending = true;
             if (installed) _driverInstalled = true;
             // Once the fix actually happened, a driver "error" fault is stale — clear it.
             if ((installed || _driverRebootPending) && _pairingFault is { } fault

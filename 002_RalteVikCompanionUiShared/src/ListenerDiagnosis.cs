@@ -5,7 +5,7 @@
  * reported before router isolation even when phones can hear the PC. The result is a
  * ListenerStatus whose null message means no banner, so callers can send it without checking.
  */
-using BridgeMessages = RalteVik.Companion.Bridge.BridgeMessages;
+using BridgeMessages = RalteVik.Companion.UiShared.BridgeMessages;
 using FirewallRuleStatus = RalteVik.Companion.Diagnostics.FirewallRuleStatus;
 using FirewallStatus = RalteVik.Companion.Diagnostics.FirewallStatus;
 
@@ -43,7 +43,7 @@ public static class ListenerDiagnosis
         if (datagrams > 0)
             return new BridgeMessages.ListenerStatus(null, false);
 
-        // Only Missing, Disabled and Scoped stop here; any other rule state falls through to the
+        // Only Missing, Disabled and ProfileMismatch stop here; any other rule state falls through to the
         // network checks below.
         switch (firewall.Rule)
         {
@@ -56,7 +56,7 @@ public static class ListenerDiagnosis
                     FixFeature: "firewall");
             // The profile values are put into the text just as they are, so the wording depends on
             // how those values print.
-            case FirewallRuleStatus.Scoped:
+            case FirewallRuleStatus.ProfileMismatch:
                 // Rule exists but is scoped to a narrower profile set than this network.
                 // Quote the numbers so the message stands on the PC alone.
                 return new BridgeMessages.ListenerStatus(
