@@ -152,10 +152,9 @@ public sealed class App : Application, IUiShellServices
         // --fake, fake outputs stand in for them.
         return OperatingSystem.IsLinux() && !UseFakePad
             ? new CompanionHost(new UinputPadFactory(), DefaultPort, pc,
-                new UinputMouse(), new UinputKeyboard(), 4, tokenStore,
-                controllerPickerEnabled: true)
+                new UinputMouse(), new UinputKeyboard(), 4, tokenStore)
             : new CompanionHost(new FakePadFactory(), DefaultPort, pc,
-                new FakeMouse(), new FakeKeyboard(), 4, tokenStore, controllerPickerEnabled: true);
+                new FakeMouse(), new FakeKeyboard(), 4, tokenStore);
     }
 
     private void ShowPermissionError(string message)
@@ -260,8 +259,8 @@ public sealed class App : Application, IUiShellServices
         });
         _updateService.StateChanged += (state, version) => RunOnUiThread(() =>
         {
-            // Every state other than ReadyRestart is ignored here.
-            if (state != UpdateState.ReadyRestart) return;
+            // Every state other than ReadyToRestart is ignored here.
+            if (state != UpdateState.ReadyToRestart) return;
             OnUpdateApplied(appImagePath, version);
         });
         _updateService.Start(TimeSpan.FromHours(6));
