@@ -179,8 +179,8 @@ public sealed class AutoUpdateService : IDisposable
                     Raise(UpdateState.ReadyToRestart, update.Version);
                     break;
                 case ApplyResult.LaunchingInstallerWillExit:
-                    // The installer ends this process; the next start is the new version.
-                    Remember(update.Version);
+                    // The installer ends this process; the next start is the new version. The
+                    // applier remembered it before starting the installer: this process may be gone by now.
                     Raise(UpdateState.Applied, update.Version);
                     break;
                 case ApplyResult.NotifyOnly:
