@@ -62,9 +62,9 @@ internal static class Program
         try
         {
             var store = new RegistryTokenStore();
-            host = new CompanionHost(new ViGEmPadFactory(), preferredPort: DefaultPort,
-                tokenStore: store.GetOrCreate(), mouseOutput: new Win32Mouse(), keyboardOutput: new Win32Keyboard(),
-                gameKeyOutput: new Win32GameKeys(), debugEnabled: true, pairingStore: store);
+            host = new CompanionHost(new ViGEmPadFactory(), port: DefaultPort,
+                token: store.GetOrCreate(), mouse: new Win32Mouse(), keyboard: new Win32Keyboard(),
+                gameKeys: new Win32GameKeys(), tokenStore: store);
         }
         catch (InvalidOperationException ex)
         {
