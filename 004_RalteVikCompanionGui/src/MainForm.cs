@@ -53,6 +53,7 @@ public sealed class MainForm : Form, IUiShellServices
 
     public MainForm(CompanionHost host, bool startMinimized = false, IMassiveService? massive = null)
     {
+        _uiThread = SynchronizationContext.Current!;
         _host = host;
         _startHidden = startMinimized;
         Text = "Gamepad Pro";
@@ -439,10 +440,15 @@ public sealed class MainForm : Form, IUiShellServices
     private void OnUiThread(Action update)
     {
         // Marshals work raised on background threads (updates, shutdown requests, installer exit)
-        // onto the UI thread; once disposed, BeginInvoke would throw, so the work is dropped.
+        // onto the UI thread; once disposed, the work is dropped. Posted through the thread's
+        // context rather than BeginInvoke, which throws while the window handle does not exist
+        // yet (the controller and the update service report from this constructor onwards).
         if (IsDisposed) return;
-        BeginInvoke(update);
+        _uiThread.Post(_ => { if (!IsDisposed) update(); }, null);
     }
+
+    // Installed by the Control constructor, so read in this constructor, not a field initializer.
+    private readonly SynchronizationContext _uiThread;
 
     /// <summary>
     /// Major.minor.patch — the product version without its "+metadata" suffix.
