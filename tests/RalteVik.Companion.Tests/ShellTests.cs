@@ -6,7 +6,7 @@ namespace RalteVik.Companion.Tests;
 public sealed class ShellTests
 {
     [Fact]
-    public void ASecondInstanceIsRefusedUntilTheFirstLetsGoWithinTheWait()
+    public async Task ASecondInstanceIsRefusedUntilTheFirstLetsGoWithinTheWait()
     {
         Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", Directory.CreateTempSubdirectory("raltevik-run-").FullName);
         var first = SingleInstanceLock.TryAcquire();
@@ -15,9 +15,9 @@ public sealed class ShellTests
 
         // An instance restarting after an update waits for the old one to exit.
         var restarted = Task.Run(() => SingleInstanceLock.TryAcquire(TimeSpan.FromSeconds(5)));
-        Thread.Sleep(300);
+        await Task.Delay(300);
         first.Dispose();
-        using var second = restarted.Result;
+        using var second = await restarted;
         Assert.NotNull(second);
     }
 
