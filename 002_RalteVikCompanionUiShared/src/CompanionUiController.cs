@@ -313,10 +313,11 @@ public sealed class CompanionUiController
                 ? "Firewall rule repaired from the UI."
                 : "Firewall repair declined or failed.");
             // Re-probes right after the repair attempt, whether it succeeded, was declined or
-            // failed.
-            _firewall = _firewallProbe.Check();
-        }).ContinueWith(_ => OnUiThread(() =>
+            // failed; the result is stored on the UI thread, where the diagnosis reads it.
+            return _firewallProbe.Check();
+        }).ContinueWith(task => OnUiThread(() =>
         {
+            if (task.Status == TaskStatus.RanToCompletion) _firewall = task.Result;
             _postedListenerStatus = null; // force re-evaluation with the fresh probe
             PostListenerStatusIfChanged();
         }));

@@ -1,8 +1,8 @@
 /*
  * Copies every manifest resource under the webui/ prefix into a versioned folder under local
  * application data, rebuilding the page's directory tree there. EnsureExtracted builds the path
- * and runs the extraction only when that folder is missing. ExtractTo then maps each resource name
- * to a relative file path.
+ * and runs the extraction until a finished one has left its marker file in that folder. ExtractTo
+ * then maps each resource name to a relative file path.
  */
 using System.Reflection;
 
@@ -27,10 +27,15 @@ public static class WebAssets
             "webui",
             version);
 
-        // Only the folder's existence is checked. Once it exists, its contents are served as they
-        // are and that version is never extracted again.
-        if (!Directory.Exists(root))
+        // The marker is written after the last file, so a folder that an interrupted or failed
+        // extraction left behind is extracted again. Once it exists, the contents are served as
+        // they are and that version is never extracted again.
+        string marker = Path.Combine(root, ".extracted");
+        if (!File.Exists(marker))
+        {
             ExtractTo(root);
+            File.WriteAllText(marker, version);
+        }
 
         return root;
     }

@@ -38,4 +38,22 @@ public sealed class ShellTests
             Directory.Delete(Path.GetDirectoryName(wrapper)!, recursive: true);
         }
     }
+
+    [Fact]
+    public void APageFolderThatTheFirstStartLeftHalfWrittenIsExtractedAgain()
+    {
+        var version = "test-" + Guid.NewGuid().ToString("N");
+        var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RalteVik", "webui", version);
+        Directory.CreateDirectory(root);
+        File.WriteAllText(Path.Combine(root, "index.html"), "<!DOCTYPE");
+        try
+        {
+            Assert.Contains("<script src=\"cef-shim.js\"></script><script src=\"app.js\">", File.ReadAllText(WrapperAssets.EnsurePrepared(version)));
+            Assert.True(File.Exists(Path.Combine(root, "app.js")));
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
+    }
 }
