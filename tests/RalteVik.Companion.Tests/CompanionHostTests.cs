@@ -48,6 +48,29 @@ public sealed class CompanionHostTests : IDisposable
     }
 
     [Fact]
+    public void AListenerClosedWhileItPairsStillPairsAndEndsItsLoopQuietly()
+    {
+        var port = TestPhone.FreePort();
+        UdpListener? listener = null;
+        // A rebind closes the socket between the slot's claim and the ack.
+        var slots = new PlayerSlots(1, _ =>
+        {
+            listener!.Dispose();
+            return new SessionManager(_pads.Create(), TimeSpan.FromSeconds(1), null, null);
+        });
+        listener = new UdpListener(port, slots, PairingToken.FromValue(Token));
+        var paired = false;
+        listener.Paired += (_, _, _) => paired = true;
+        var loop = Task.Run(listener.Run);
+        using TestPhone phone = new(port);
+
+        phone.Send(PacketType.Pairing, TestPhone.PairingPayload(Token, "phone"));
+
+        Assert.True(loop.Wait(Soon));
+        Assert.True(paired);
+    }
+
+    [Fact]
     public void AKnownDeviceGetsItsSlotBackAsResumed()
     {
         using TestPhone before = new(_port), other = new(_port), after = new(_port);

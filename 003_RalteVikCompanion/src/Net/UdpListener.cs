@@ -229,7 +229,9 @@ public sealed class UdpListener : IDisposable
             return;
         }
 
-        _udp.Send(data, data.Length, remote);  // echo as pairing ack
+        // A lost ack is like a lost datagram: the phone pairs again and resumes its slot.
+        try { _udp.Send(data, data.Length, remote); }  // echo as pairing ack
+        catch (SocketException) { } catch (ObjectDisposedException) { }
         CompanionLog.Info(pair.Resumed
             ? $"P{pair.Index + 1} resumed from {remote} (known device)"
             : $"Paired with {remote} as P{pair.Index + 1}");
