@@ -31,7 +31,7 @@ public sealed class App : Application, IUiShellServices
     /// <summary>
     /// Same port for the real and fake host configurations.
     /// </summary>
-    private const int DefaultPort = 7777;
+    private const int DefaultPort = CompanionHost.DefaultPort;
     private const string GamesManifestUrl =
         "https://raw.githubusercontent.com/JalleTec/raltevik-releases/main/games.json";
 
@@ -147,14 +147,14 @@ public sealed class App : Application, IUiShellServices
     private static CompanionHost CreateHost()
     {
         var tokenStore = new FileTokenStore();
-        PairingToken pc = tokenStore.GetOrCreate();
+        PairingToken token = tokenStore.GetOrCreate();
         // On Linux the companion emits input through uinput virtual devices; elsewhere, or with
         // --fake, fake outputs stand in for them.
         return OperatingSystem.IsLinux() && !UseFakePad
-            ? new CompanionHost(new UinputPadFactory(), DefaultPort, pc,
-                new UinputMouse(), new UinputKeyboard(), 4, tokenStore)
-            : new CompanionHost(new FakePadFactory(), DefaultPort, pc,
-                new FakeMouse(), new FakeKeyboard(), 4, tokenStore);
+            ? new CompanionHost(new UinputPadFactory(), DefaultPort, token,
+                new UinputMouse(), new UinputKeyboard(), CompanionHost.DefaultMaxPlayers, tokenStore)
+            : new CompanionHost(new FakePadFactory(), DefaultPort, token,
+                new FakeMouse(), new FakeKeyboard(), CompanionHost.DefaultMaxPlayers, tokenStore);
     }
 
     private void ShowPermissionError(string message)

@@ -9,7 +9,7 @@ namespace RalteVik.Companion.Gui;
 
 internal static class Program
 {
-    private const int DefaultPort = 7777;
+    private const int DefaultPort = CompanionHost.DefaultPort;
 
     [STAThread]
     static void Main(string[] args)
@@ -58,7 +58,6 @@ internal static class Program
         }
 
         CompanionHost host;
-        WindowsMassiveService massive;
         try
         {
             var store = new RegistryTokenStore();
@@ -73,7 +72,7 @@ internal static class Program
             return;
         }
 
-        massive = new WindowsMassiveService();
+        var massive = new WindowsMassiveService();
         try
         {
             // The host is disposed only after Application.Run returns, so it outlives the form and
@@ -86,7 +85,7 @@ internal static class Program
         }
         finally
         {
-            massive?.Dispose();
+            massive.Dispose();
         }
     }
 

@@ -23,7 +23,7 @@ internal sealed class TestPhone(int port) : IDisposable
     {
         var datagram = new byte[InputPacket.HeaderSize + payload.Length];
         "PL"u8.CopyTo(datagram);
-        datagram[2] = 1;
+        datagram[2] = InputPacket.Version;
         datagram[3] = (byte)type;
         BinaryPrimitives.WriteUInt32LittleEndian(datagram.AsSpan(4), sequence);
         payload.CopyTo(datagram, InputPacket.HeaderSize);

@@ -27,12 +27,12 @@ internal static class MassiveStatusText
     {
         // A value not in the table falls back to UNKNOWN, so any number cast to MassiveStatus can
         // be described without throwing.
-        var (name, meaning) = Codes.TryGetValue(status, out var headerOnly)
-            ? headerOnly
+        var (name, meaning) = Codes.TryGetValue(status, out var known)
+            ? known
             : ("UNKNOWN", "Unrecognized Massive status code.");
 
         // Success is shown as itself; any other code also names what was expected.
-        var expectation = (int)status == 0 ? "OP_SUCCESS=0" : $"{name}{SuccessSuffix}";
+        var expectation = status == MassiveStatus.OpSuccess ? "OP_SUCCESS=0" : $"{name}{SuccessSuffix}";
         // For example, a status of 0 gives "status=0 (OP_SUCCESS=0) - Operation finished
         // successfully." An unlisted 99 gives "status=99 (UNKNOWN, expected OP_SUCCESS=0) -
         // Unrecognized Massive status code."

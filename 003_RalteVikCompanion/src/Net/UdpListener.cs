@@ -121,9 +121,9 @@ public sealed class UdpListener : IDisposable
     public void SendPing(IPEndPoint remote)
     {
         uint seq = _pings.NextSequence();
-        var datagram = new byte[20];                 // mapper ping header is 20 bytes
+        var datagram = new byte[InputPacket.HeaderSize];
         datagram[0] = (byte)'P'; datagram[1] = (byte)'L';
-        datagram[2] = 1;                             // version
+        datagram[2] = InputPacket.Version;
         datagram[3] = (byte)PacketType.Ping;
         System.BitConverter.TryWriteBytes(datagram.AsSpan(4, 4), seq);
         _pings.RecordSent(seq, DateTime.UtcNow);
@@ -170,18 +170,17 @@ public sealed class UdpListener : IDisposable
         session.OnPacket(packet, DateTime.UtcNow);
     }
 
-    /// <summary>Answers a mapper beacon (v3+) with the companion's own UDP
+    /// <summary>Answers a mapper's discovery probe with the companion's own UDP
     /// port, so the mapper can re-target without waiting for the channel to
-    /// drop. Rate-limited in case of a beacon storm.</summary>
+    /// drop. Rate-limited in case of a probe storm.</summary>
     private void HandleDiscoveryProbe(byte[] data, IPEndPoint remote)
     {
         long now = DateTime.UtcNow.Ticks;
-        long gate = Interlocked.Read(ref _lastDiscoveryResponseTicks);
-        if (now - gate < MinDiscoveryResponseInterval.Ticks) return;
+        if (now - Interlocked.Read(ref _lastDiscoveryResponseTicks) < MinDiscoveryResponseInterval.Ticks) return;
         Interlocked.Exchange(ref _lastDiscoveryResponseTicks, now);
 
-        var response = new byte[20];
-        Array.Copy(data, response, Math.Min(data.Length, response.Length));   // echo the beacon's nonce (v4 response format)
+        var response = new byte[InputPacket.HeaderSize];
+        Array.Copy(data, response, Math.Min(data.Length, response.Length));   // echo the probe's nonce
         response[3] = (byte)PacketType.DiscoveryResponse;
         System.BitConverter.TryWriteBytes(response.AsSpan(16, 2), (ushort)_port);
         response[18] = 0; response[19] = 0;
