@@ -31,7 +31,7 @@ internal static class UinputPreflight
             Vendor = 0x1209, Product = 0x5030, Version = 1 },
         Buttons: new ushort[] { 0x110 },
         Axes: Array.Empty<UinputAbsSetup>(),
-        AbsProperties: Array.Empty<ushort>());
+        InputProperties: Array.Empty<ushort>());
 
     /// <summary>Null when /dev/uinput is usable; otherwise a message ready to display.</summary>
     public static string? Check()

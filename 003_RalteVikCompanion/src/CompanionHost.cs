@@ -69,7 +69,7 @@ public sealed class CompanionHost : IDisposable
     private readonly DiscoveryBeacon? _beacon;
 
     public CompanionHost(
-        IVirtualPadFactory pads,
+        IVirtualPadFactory padFactory,
         int port,
         PairingToken token,
         IMouseOutput mouse,
@@ -80,7 +80,7 @@ public sealed class CompanionHost : IDisposable
         IGameKeyOutput? gameKeys = null)
     {
         _tokenStore = tokenStore;
-        _padFactory = pads;
+        _padFactory = padFactory;
         _mouse = mouse;
         _keyboard = keyboard;
         if (gameKeys is not null)

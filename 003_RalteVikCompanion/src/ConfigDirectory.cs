@@ -8,11 +8,11 @@ public static class ConfigDirectory
 {
     public static string Default()
     {
-        var home = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        var configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         // Whitespace counts as unset, and then ~/.config is used.
-        var @base = string.IsNullOrWhiteSpace(home)
+        var @base = string.IsNullOrWhiteSpace(configHome)
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config")
-            : home;
+            : configHome;
         return Path.Combine(@base, "raltevik");
     }
 }

@@ -70,9 +70,9 @@ public static class WindowsSetupState
     /// per-user install; any one hit is enough.
     /// </summary>
     public static bool WebView2RuntimeInstalled() =>
-        WebView2VersionAt(Registry.LocalMachine, @"SOFTWARE\WOW6432Node\" + WebView2ClientKey) ||
-        WebView2VersionAt(Registry.LocalMachine, @"SOFTWARE\" + WebView2ClientKey) ||
-        WebView2VersionAt(Registry.CurrentUser, @"Software\" + WebView2ClientKey);
+        HasWebView2VersionAt(Registry.LocalMachine, @"SOFTWARE\WOW6432Node\" + WebView2ClientKey) ||
+        HasWebView2VersionAt(Registry.LocalMachine, @"SOFTWARE\" + WebView2ClientKey) ||
+        HasWebView2VersionAt(Registry.CurrentUser, @"Software\" + WebView2ClientKey);
 
     /// <summary>
     /// Whether this executable runs from the in-place install, per the
@@ -95,7 +95,7 @@ public static class WindowsSetupState
             Path.GetFullPath(executablePath).StartsWith(Path.GetFullPath(location), StringComparison.OrdinalIgnoreCase);
     }
 
-    private static bool WebView2VersionAt(RegistryKey root, string subKey)
+    private static bool HasWebView2VersionAt(RegistryKey root, string subKey)
     {
         using var key = root.OpenSubKey(subKey);
         var pv = key?.GetValue("pv") as string;

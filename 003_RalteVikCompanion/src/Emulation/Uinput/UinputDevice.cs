@@ -101,7 +101,7 @@ public sealed class UinputDevice : IUinputEventSink, IDisposable
             Check(Libc.Ioctl(_fd, UiAbsSetup, ref setup), "UI_ABS_SETUP");
         }
 
-        foreach (var property in spec.AbsProperties)
+        foreach (var property in spec.InputProperties)
         {
             Check(Libc.Ioctl(_fd, UiSetPropBit, property), "UI_SET_PROPBIT");
         }

@@ -9,5 +9,5 @@ public sealed record UinputDeviceSpec(
     InputId Id,
     ushort[] Buttons,
     UinputAbsSetup[] Axes,
-    ushort[] AbsProperties,
+    ushort[] InputProperties,
     ushort[]? RelativeAxes = null);

@@ -28,7 +28,7 @@ public sealed class UinputKeyboard : IKeyboardOutput, IDisposable
             .Concat([KeyBackspace, KeyTab, KeyEnter, KeyLeftCtrl, KeyLeftShift, KeySpace])
             .ToArray(),
         Axes: [],
-        AbsProperties: []);
+        InputProperties: []);
 
     private readonly IUinputEventSink _sink;
 

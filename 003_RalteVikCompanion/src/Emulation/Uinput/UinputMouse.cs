@@ -13,7 +13,7 @@ public sealed class UinputMouse : IMouseOutput, IDisposable
         Id: new InputId { Bustype = 0x03, Vendor = 0x1209, Product = 0x5031, Version = 1 },
         Buttons: [BtnLeft, BtnRight],
         Axes: [],
-        AbsProperties: [],
+        InputProperties: [],
         RelativeAxes: [RelX, RelY, RelWheel]);
 
     private readonly IUinputEventSink _sink;

@@ -34,7 +34,7 @@ public sealed class UinputPad : IVirtualPad, IDisposable
             Axis(AbsZ, 0, 255), Axis(AbsRz, 0, 255),
             Axis(AbsHat0X, -1, 1), Axis(AbsHat0Y, -1, 1),
         ],
-        AbsProperties: []);
+        InputProperties: []);
 
     private readonly IUinputEventSink _sink;
 
