@@ -87,17 +87,15 @@ public static class BridgeMessages
         public string Type => "listenerStats";
     }
 
-    /// <summary>Pushed after the main menu's recent-game ids change — bound at
-    /// navigation (AddAdditionalContentToDocument) or via the game queue's
-    /// RecentGamesChanged, so it lands even when the tab is hidden.</summary>
+    /// <summary>Pushed with the catalog, pruned to its ids, and again after each
+    /// recorded launch of a catalog game.</summary>
     public sealed record RecentGames(IReadOnlyList<string> Ids)
     {
         public string Type => "recentGames";
     }
 
-    /// <summary>Pushed after the user requests the game catalog from the Games
-    /// page — the already-Resolved entries (resolution stays server-side, since
-    /// it touches the filesystem).</summary>
+    /// <summary>Pushed once the page is ready and the catalog (the remote
+    /// manifest, else the embedded fallback) has loaded.</summary>
     public sealed record Games(IReadOnlyList<RalteVik.Companion.Catalog.GameEntry> Entries)
     {
         public string Type => "games";

@@ -12,7 +12,6 @@ using RalteVik.Companion.Catalog;
 using RalteVik.Companion.Diagnostics;
 using RalteVik.Companion.Monetization;
 using RalteVik.Companion.Net;
-using System.Collections.Concurrent;
 using RalteVik.Companion.Pairing;
 using RalteVik.Companion.Updates;
 
@@ -52,7 +51,7 @@ public sealed class CompanionUiController
     /// </summary>
     private bool _serviceDropped;
 
-    // --- Listener diagnosis (ADR §7.5 regra de ouro) ---
+    // --- Listener diagnosis ---
     private readonly DateTime _startedUtc = DateTime.UtcNow;
     /// <summary>
     /// Until the probe finishes, or for good when no probe is supplied, the diagnosis treats the
@@ -207,7 +206,7 @@ public sealed class CompanionUiController
         LoadGamesAsync();
 
         // Watch the listener's datagram counter: phone-side attempts drive the
-        // ADR §7.5 regra de ouro diagnosis and the diagnostics panel.
+        // listener diagnosis and the diagnostics panel.
         var statsTimer = new System.Timers.Timer(2000);
         statsTimer.Elapsed += (_, _) => OnUiThread(() =>
         {
@@ -355,7 +354,7 @@ public sealed class CompanionUiController
         }));
     }
 
-    // Last known state of the shell's auto-update radar, so the UI asking
+    // Last known state of the shell's auto-update check, so the UI asking
     // for it at startup gets it even if the check finished earlier.
     private (string State, string? Version)? _updateStatus;
 

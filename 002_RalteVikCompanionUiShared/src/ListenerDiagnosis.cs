@@ -5,7 +5,6 @@
  * reported before router isolation even when phones can hear the PC. The result is a
  * ListenerStatus whose null message means no banner, so callers can send it without checking.
  */
-using BridgeMessages = RalteVik.Companion.UiShared.BridgeMessages;
 using FirewallRuleStatus = RalteVik.Companion.Diagnostics.FirewallRuleStatus;
 using FirewallStatus = RalteVik.Companion.Diagnostics.FirewallStatus;
 

@@ -5,7 +5,6 @@
  * ListenerDiagnosis, which returns a status with a null message. Every driver-related banner
  * carries the "driver" fix feature, so the page can route it to the driver install action.
  */
-using BridgeMessages = RalteVik.Companion.UiShared.BridgeMessages;
 
 namespace RalteVik.Companion.UiShared;
 

@@ -156,7 +156,7 @@ public sealed class MainForm : Form, IUiShellServices
         // Reading Handle forces the window handle to exist even when starting hidden, so
         // HandleCreated runs here and the web view, dark title bar and resume registration all
         // start before the first Show.
-        _ = Handle; // create the handle now so the single-instance signal receiver is live
+        _ = Handle;
         _updateService.Start(TimeSpan.FromHours(6));
     }
 

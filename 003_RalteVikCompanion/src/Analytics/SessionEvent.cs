@@ -1,8 +1,8 @@
 namespace RalteVik.Companion.Analytics;
 
 /// <summary>
-/// One telemetry event: app_open once per launch, app_close once per clean
-/// shutdown. session_seconds rides app_close only.
+/// One telemetry event: start (first_start on a new install) once per launch, heartbeat while
+/// running, exit once per clean shutdown. session_seconds rides heartbeat and exit.
 /// </summary>
 public readonly record struct SessionEvent(
     string Name,

@@ -1,6 +1,3 @@
-using RalteVik.Companion;
-using RalteVik.Companion.Monetization;
-
 namespace RalteVik.Companion.Diagnostics;
 
 /// <summary>

@@ -3,7 +3,7 @@ using System.Runtime.Versioning;
 namespace RalteVik.Companion.Monetization;
 
 // The real binding: the app never calls the native entry points directly. It
-// goes through this surface, so `MassiveClient` can be tested (and, if Massive
+// goes through this surface, so `WindowsMassiveService` can be tested (and, if Massive
 // ever ships a different binary, swapped) without touching it.
 //
 // Windows-only, like the native library it wraps.
