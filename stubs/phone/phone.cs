@@ -1,6 +1,6 @@
 // Stand-in for the phone app on the other end of the companion's UDP protocol (contract v1). It has
 // its own encoder and decoder, written from the wire format at the top of
-// 003_RalteVikCompanion/src/Net/InputPacket.cs; it references none of the companion's projects.
+// RalteVik.Companion/src/Net/InputPacket.cs; it references none of the companion's projects.
 //
 // Run from the repository root:  dotnet run stubs/phone/phone.cs -- [options] <steps...>
 // Options:
